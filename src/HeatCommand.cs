@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using S1API.Console;
-using S1API.Console.Attributes;
 
 namespace BrineRo
 {

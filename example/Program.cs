@@ -158,13 +158,17 @@ public static class Program
 
     private static T Find<T>(string id) where T : GameNPC => Il2CppScheduleOne.NPCs.NPCManager.GetNPC(id) as T;
 
-    /// <summary>Every active label in order, a button as its number and label.</summary>
+    /// <summary>Every active label in order, a button as its number and label, bars and the history chart by their fill.</summary>
     private static void PrintScreen(GameObject screen)
     {
         var buttons = Buttons(screen);
-        foreach (var text in Walk(screen.transform).Select(t => t.GetComponent<Text>()).Where(t => t != null))
+        static string Fill(Transform t, bool up) => t.Find("Fill") is RectTransform fill ? $"{(up ? fill.anchorMax.y : fill.anchorMax.x) * 100:0}%" : "0%";
+        foreach (var t in Walk(screen.transform))
         {
-            var button = text.transform.parent?.GetComponent<Button>();
+            if (t.name == "Bar") Console.WriteLine($"[bar {Fill(t, false)}]");
+            if (t.name == "History") Console.WriteLine($"[chart {string.Join(' ', t.Cast<Transform>().Select(day => Fill(day, true)))}]");
+            if (t.GetComponent<Text>() is not { } text) continue;
+            var button = t.parent?.GetComponent<Button>();
             Console.WriteLine(button == null ? text.text : $"[{buttons.IndexOf(button) + 1}] {text.text}");
         }
     }

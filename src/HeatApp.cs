@@ -92,8 +92,9 @@ namespace BrineRo
         protected override void OnPhoneClosed()
         {
             // The note from the last action lasts only until the phone closes, so an old result is
-            // not shown the next time it opens.
+            // not shown the next time it opens. The redraw takes it off the screen.
             _note = "";
+            Refresh();
         }
 
         // ---------------------------------------------------------------------

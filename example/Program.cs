@@ -26,7 +26,7 @@ public static class Program
         Verbs (anything else starting with a console command word, such as "heat help", goes to that command):
           app | tap N | close             open the phone on the app and print it, press button N, close the phone
           messages | reply N              print Vance's conversation, tap reply option N
-          hours N | wait S                let N in-game hours pass, let S seconds of real time pass in frames
+          hours N | wait S                let N in-game hours pass (a minute of frames each), let S seconds pass in frames
           deal ID | dealerdeal ID | see ID  a customer deals with you, a dealer deals, an NPC sees you dealing
           contract ID | order ID          does the dealer accept a contract, does the customer try to order
           goto NAME|street | cash N | bank N | rank N [TIER] | locker ID N
@@ -91,7 +91,12 @@ public static class Program
                 Console.WriteLine("No such reply.");
                 break;
             case "hours":
-                for (var i = 0; i < Number(); i++) TimeManager.PassHour();
+                for (var i = 0; i < Number(); i++)
+                {
+                    // An in-game hour is a minute of frames, so what an hour starts (a raid) runs in it.
+                    TimeManager.PassHour();
+                    MelonMod.Run(60f);
+                }
                 Console.WriteLine($"Day {TimeManager.ElapsedDays}, {TimeManager.CurrentTime / 100:00}:{TimeManager.CurrentTime % 100:00}");
                 break;
             case "wait":

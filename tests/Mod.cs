@@ -10,9 +10,11 @@ public sealed class Mod : IDisposable
     private readonly StringWriter _out = new();
     private readonly TextWriter _console = Console.Out;
 
-    public Mod(string player = "player1", string lobby = null, string userData = null)
+    /// <param name="settings">Lines such as "RaidCountdown = 3" put in the [BrineRo] preferences before the start.</param>
+    public Mod(string player = "player1", string lobby = null, string userData = null, params string[] settings)
     {
         Folder = userData ?? Directory.CreateTempSubdirectory("brinero").FullName;
+        if (settings.Length > 0) File.WriteAllLines(Path.Combine(Folder, "MelonPreferences.cfg"), settings.Prepend("[BrineRo]"));
         Console.SetOut(_out);
         Host = Host.Start(Folder, Path.Combine(Folder, "Save"), player, lobby);
     }

@@ -61,7 +61,7 @@ namespace MelonLoader
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             Loaded.Add(mod);
             mod.OnInitializeMelon();
-            new Harmony(info.Name).PatchAll(assembly);
+            if (!Harmony.HasAnyPatches(info.Name)) new Harmony(info.Name).PatchAll(assembly);
             return mod;
         }
 

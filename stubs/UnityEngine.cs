@@ -198,9 +198,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class => _components.OfType<T>().FirstOrDefault();
 
-        public T GetComponentInChildren<T>() where T : class =>
-            GetComponent<T>() ?? transform.Children.Select(c => c.gameObject.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
-
         internal override void OnDestroy()
         {
             foreach (var child in transform.Children.ToList()) Destroy(child.gameObject);
@@ -239,8 +236,6 @@ namespace UnityEngine
         public Vector3 right => new(forward.z, 0f, -forward.x);
         public int childCount => Children.Count;
 
-        public Transform GetChild(int index) => Children[index];
-
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             parent?.Children.Remove(this);
@@ -267,7 +262,6 @@ namespace UnityEngine
         public int width { get; }
         public int height { get; }
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 

@@ -1541,18 +1541,33 @@ internal static class Heat
                 break;
 
             case "favour":
+                if (data.FavourDay < 0)
+                {
+                    return Strings.FavourNone;
+                }
+
                 data.FavourDay = -1;
                 data.Trust += Settings.FavourTrust;
                 response = Strings.FavourThanks;
                 break;
 
             case "decline":
+                if (data.FavourDay < 0)
+                {
+                    return Strings.FavourNone;
+                }
+
                 data.FavourDay = -1;
                 data.Trust = Math.Max(0, data.Trust - 1);
                 response = Strings.FavourDeclined;
                 break;
 
             case "tipoff":
+                if (Today - data.LastTipOffDay < 1)
+                {
+                    return Strings.TipOffCooldown;
+                }
+
                 if (Sting(data, playerCode))
                 {
                     return Strings.Sting;

@@ -113,9 +113,9 @@ namespace BrineRo
 
             Label(_status, Strings.AppTitle, 26, FontStyle.Bold, Color.white);
             Label(_status, Strings.HeatLine(Heat.Value), 18, FontStyle.Normal, Color.white);
-            Bar(_status, Heat.Value / 100f);
+            Bar(_status, Heat.Value / Heat.Max);
             Label(_status, Strings.PersonalLine(Heat.PersonalValue), 15, FontStyle.Normal, Color.white);
-            Bar(_status, Heat.PersonalValue / 100f);
+            Bar(_status, Heat.PersonalValue / Heat.Max);
             Label(_status, Strings.HistoryLine, 13, FontStyle.Normal, Subtle);
             // The saved history plus today's live value, so the last bar on the chart is always
             // the current heat. An empty history gives a single bar.
@@ -316,7 +316,7 @@ namespace BrineRo
                 GameObject day = UIFactory.Panel("Day", chart.transform, BarBack);
                 // Heat is on a 0 to 100 scale. For example, a value of 45 gives a fill of 0.45,
                 // and anything outside the range is clamped.
-                float fill = Mathf.Clamp01(value / 100f);
+                float fill = Mathf.Clamp01(value / Heat.Max);
                 // A day with zero heat keeps its empty slot, so the columns stay lined up by day.
                 if (fill <= 0f)
                 {

@@ -156,7 +156,7 @@ namespace BrineRo
             }
 
             Label(_actions, Strings.VanceTitle, 26, FontStyle.Bold, Color.white);
-            Label(_actions, Strings.CashLine(S1API.Money.Money.GetCashBalance()), 15, FontStyle.Normal, Subtle);
+            Label(_actions, Strings.CashLine(Money.GetCashBalance()), 15, FontStyle.Normal, Subtle);
 
             if (Heat.WantedLevel != PursuitLevel.None)
             {
@@ -207,7 +207,7 @@ namespace BrineRo
             UIFactory.FitContentHeight(_actions);
         }
 
-        private void Action(string label, System.Func<string> action)
+        private void Action(string label, Func<string> action)
         {
             var (go, button, _) = UIFactory.RoundedButtonWithLabel(
                 "Action", label, _actions, Accent, 300f, 42f, 16, Color.white);

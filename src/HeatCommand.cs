@@ -26,7 +26,7 @@ namespace BrineRo
             get { return "heat set 80"; }
         }
 
-        public override void ExecuteCommand(System.Collections.Generic.List<string> args)
+        public override void ExecuteCommand(List<string> args)
         {
             // With no arguments the command shows the status. Only the option word is lower-cased;
             // the rest of the text is passed on as typed.
@@ -190,16 +190,15 @@ namespace BrineRo
         /// </summary>
         private static float Number(string text)
         {
-            float value;
             return float.TryParse(text, System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out value) ? value : 0f;
+                System.Globalization.CultureInfo.InvariantCulture, out float value) ? value : 0f;
         }
 
         /// <summary>
         /// The dictionary keeps the order in which entries are added, so 'heat help' prints them in
         /// this order as long as nothing is ever removed.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, string> Help = new System.Collections.Generic.Dictionary<string, string>
+        private static readonly Dictionary<string, string> Help = new Dictionary<string, string>
         {
             { "status", "show everything" },
             { "set <n>", "set heat (triggers warnings)" },

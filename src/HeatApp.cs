@@ -160,24 +160,24 @@ namespace BrineRo
 
             if (Heat.WantedLevel != PursuitLevel.None)
             {
-                Action(Strings.GoAwayButton(Heat.BribeCost), delegate { return Heat.MakeItGoAway(); });
+                Action(Strings.GoAwayButton(Heat.BribeCost), Heat.MakeItGoAway);
             }
 
-            Action(Strings.LoseFileButton(Settings.LoseFileCost), delegate { return Heat.LoseFile(); });
+            Action(Strings.LoseFileButton(Settings.LoseFileCost), Heat.LoseFile);
 
             if (Heat.EvidenceCount > 0)
             {
-                Action(Strings.CleanerButton(Heat.CleanupCost), delegate { return Heat.CallCleaner(); });
+                Action(Strings.CleanerButton(Heat.CleanupCost), Heat.CallCleaner);
             }
 
             if (Heat.TipOffReady)
             {
-                Action(Strings.TipOffButton(Settings.TipOffCost), delegate { return Heat.TipOff(); });
+                Action(Strings.TipOffButton(Settings.TipOffCost), Heat.TipOff);
             }
 
             if (Heat.FavourPending)
             {
-                Action(Strings.FavourButton(Settings.FavourCost), delegate { return Heat.DoFavour(); });
+                Action(Strings.FavourButton(Settings.FavourCost), Heat.DoFavour);
             }
 
             // Dealers whose cash and product have already been seized still count in the status

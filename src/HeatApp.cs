@@ -373,7 +373,7 @@ namespace BrineRo
             // sprite still points at it.
             Texture2D texture = new Texture2D(size, size) { hideFlags = HideFlags.DontUnloadUnusedAsset };
             Color back = new Color(0.17f, 0.18f, 0.21f);
-            Color back2 = new Color(0.09f, 0.09f, 0.11f);
+            Color backDark = new Color(0.09f, 0.09f, 0.11f);
             Color glass = new Color(0.93f, 0.93f, 0.95f);
             Color mercury = new Color(0.90f, 0.22f, 0.12f);
 
@@ -384,14 +384,14 @@ namespace BrineRo
                     float u = (x + 0.5f) / size;
                     float v = (y + 0.5f) / size;
 
-                    Color color = Color.Lerp(back2, back, v);
+                    Color color = Color.Lerp(backDark, back, v);
 
                     // Tube and bulb.
                     float tube = Thermometer(u, v, 0.105f, 0.17f);
                     color = Color.Lerp(color, glass, Cover(tube, size));
 
                     float tubeInner = Thermometer(u, v, 0.060f, 0.125f);
-                    color = Color.Lerp(color, back2, Cover(tubeInner, size));
+                    color = Color.Lerp(color, backDark, Cover(tubeInner, size));
 
                     // Mercury rises from the bulb into the tube.
                     float mercuryLevel = Mathf.Max(Thermometer(u, v, 0.060f, 0.125f), v - 0.6f);

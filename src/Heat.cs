@@ -1369,7 +1369,7 @@ internal static class Heat
         }
 
         // Keeping quiet counts towards their loyalty.
-        data.StaffSince[npcId] = data.StaffSince[npcId] - LoyaltyBonusDays;
+        data.StaffSince[npcId] -= LoyaltyBonusDays;
 
         Vance.Notify(Strings.StaffLoyal(name));
     }
